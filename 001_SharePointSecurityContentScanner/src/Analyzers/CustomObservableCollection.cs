@@ -1,0 +1,41 @@
+using System;
+using System.Linq;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Windows.Threading;
+
+
+namespace SharePoint.Security.ContentScanner.Engine.Analyzers
+{
+    public class CustomObservableCollection<T> : ObservableCollection<T>
+    {
+        public override event NotifyCollectionChangedEventHandler CollectionChanged;
+
+        protected override void OnCollectionChanged(NotifyCollectionChangedEventArgs e)
+        {
+            var notifyCollectionChangedEventHandler = CollectionChanged;
+            if (notifyCollectionChangedEventHandler != null)
+            {
+                var dispObjs = notifyCollectionChangedEventHandler.GetInvocationList()
+                    .Cast<NotifyCollectionChangedEventHandler>()
+                    .Select(notifyChangeHandler =>
+                        new { handler = notifyChangeHandler, dispatchObj = notifyChangeHandler.Target as DispatcherObject })
+                    .Where(a => a.dispatchObj != null).Select(a => a.dispatchObj.Dispatcher).FirstOrDefault();
+
+                if (dispObjs != null && !dispObjs.CheckAccess())
+                {
+                    dispObjs.Invoke(DispatcherPriority.DataBind,
+                        (Action)(() => OnCollectionChanged(e)));
+                }
+                else
+                {
+                    foreach (NotifyCollectionChangedEventHandler handler in notifyCollectionChangedEventHandler.GetInvocationList())
+                    {
+                        handler(this, e);
+                    }
+                }
+            }
+        }
+
+    }
+}
