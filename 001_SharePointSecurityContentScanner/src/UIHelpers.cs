@@ -12,7 +12,7 @@ using MSDN.Samples.ClaimsAuth;
 using log4net;
 using System.Security;
 
-namespace SharePoint.Security.ContentScanner.Engine
+namespace SharePoint.Security.ContentScanner.Engine.Helpers
 {
     public static class Extensions
     {
@@ -34,14 +34,14 @@ namespace SharePoint.Security.ContentScanner.Engine
         {
             var url = new Uri(file.Context.Url.ToLower());
             return string.Format("{0}{1}",
-                        url.GetServerUrl(), file.ServerRelativeUrl); 
+                        url.GetServerUrl().GetLeftPart(UriPartial.Authority), file.ServerRelativeUrl); 
         }
 
         public static string GetUrl(this Web webApp)
         {
             var url = new Uri(webApp.Context.Url.ToLower());
             return string.Format("{0}{1}",
-                        url.GetServerUrl(), webApp.ServerRelativeUrl);
+                        url.GetServerUrl().GetLeftPart(UriPartial.Authority), webApp.ServerRelativeUrl);
         }
     }
 

@@ -12,7 +12,6 @@ using SharePoint.Security.ContentScanner.Engine.Analyzers;
 using SharePoint.Security.ContentScanner.Engine.Helpers;
 using System.Diagnostics;
 using SharePoint.Security.DocHelpers.ExportFormats;
-using SharePoint.Security.ContentScanner.Engine.Exceptions;
 using System.IO;
 using System.Windows.Documents;
 using System.Xml.Serialization;

@@ -190,7 +190,7 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
   
 
         /// <summary>
-        /// Gets the List of libraries in the SP site collection
+        /// Gets the List of libraries in the SP site
         /// </summary>
         /// <param name="ctx"></param>
         /// <returns></returns>
@@ -200,7 +200,7 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
 
             try
             {
-                Web web = ctx.Site.RootWeb;
+                Web web = ctx.Web;
                 var query = from l in web.Lists.Include(l => l.Title)
                             where l.Hidden == false
                             select l;
