@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Xml.Serialization;
 using SharePoint.Security.ContentScanner.Client.ViewModels;
 using SharePoint.Security.ContentScanner.Engine.Analyzers;
@@ -83,6 +84,27 @@ namespace SharePoint.Security.ContentScanner.Tests
                 Assert.StartsWith("Unable to process " + missing + ".", Assert.Single(viewModel.Errors).Message);
                 Assert.Empty(Helper.scanSitesView.Subsites);
                 Assert.Empty(Helper.Urls);
+            }
+        }
+
+        [Fact]
+        public void FailedSubSiteKeepsCredentialsForTheRest()
+        {
+            using (var site = new TestSite())
+            {
+                site.Write("team/web.xml", "<Web Title='Team'><Web Name='gone' /><Web Name='hr' /></Web>");
+                site.Write("team/hr/web.xml", "<Web Title='HR' />");
+                Helper.scanSitesView.Subsites.Clear();
+                Helper.userDomain = "CORP";
+                Helper.userName = "jane";
+                Helper.password = "secret";
+
+                var viewModel = new MainViewModel();
+                viewModel.GetSites(new List<string> { site.Url + "/team" }, "On-Premise", true);
+
+                Assert.StartsWith("Unable to process " + site.Url + "/team/gone.", Assert.Single(viewModel.Errors).Message);
+                var credential = (NetworkCredential)Helper.GetClientContext(site.Url + "/team/hr", "On-Premise").Credentials;
+                Assert.Equal(@"CORP\jane:secret", credential.Domain + @"\" + credential.UserName + ":" + credential.Password);
             }
         }
 

@@ -88,17 +88,19 @@ namespace SharePoint.Security.ContentScanner.Tests
         }
 
         [Fact]
-        public void LibraryWithMissingFileIsReported()
+        public void MissingFileIsReportedAndRestOfLibraryScanned()
         {
             using (var site = new TestSite())
             {
-                site.Write("team/web.xml", "<Web Title='Team'><List Title='Documents' Folder='Docs'><File Name='gone.aspx' /></List></Web>");
+                site.Write("team/web.xml", "<Web Title='Team'><List Title='Documents' Folder='Docs'><File Name='gone.aspx' /><File Name='home.aspx' /></List></Web>");
+                site.Write("team/Docs/home.aspx", "SSN 123-45-6789");
 
                 var viewModel = Scan(site, site.Url + "/team");
 
                 var error = Assert.Single(viewModel.Errors).Message;
-                Assert.StartsWith("Failed to process library Documents.", error);
+                Assert.StartsWith("Failed to scan file " + site.Url + "/team/Docs/gone.aspx.", error);
                 Assert.Equal(error, TestSite.ReadSheet(viewModel.ExcelFileName, "Errors").Last().Single());
+                Assert.Equal(site.Url + "/team/Docs/home.aspx", TestSite.ReadSheet(viewModel.ExcelFileName, "Scan Results").Skip(1).Single()[0]);
             }
         }
 

@@ -224,11 +224,6 @@ namespace SharePoint.Security.ContentScanner.Engine.Helpers
                     string errorMessage = string.Format("Unable to process {0}. Error: {1}", url, ex.Message);
                     ErrorInfo error = new ErrorInfo(errorMessage);
                     errors.Add(error);
-                    
-
-                    userName = null;
-                    userDomain = null;
-                    password = null;
                 }              
             }
         }

@@ -248,7 +248,7 @@ namespace SharePoint.Security.ContentScanner.Client
                                 if (File.Exists(@"ScanFiles\ScanSiteView.xml")) { File.Delete(@"ScanFiles\ScanSiteView.xml"); }
                                 if (File.Exists(@"ScanFiles\SitesScannedSummary.txt")) File.Delete(@"ScanFiles\SitesScannedSummary.txt");
                                 if (File.Exists(@"ScanFiles\ErrorSummary.txt")) File.Delete(@"ScanFiles\ErrorSummary.txt");
-                               
+                                viewModel.IsRecovery = false;
                             }
                             catch (Exception ex)
                             {
@@ -261,6 +261,11 @@ namespace SharePoint.Security.ContentScanner.Client
                     worker.RunWorkerCompleted += (o, ea) =>
                     {
                         ProgressIndicator.IsBusy = false;
+                        if (ea.Error != null)
+                        {
+                            MessageBox.Show(@"An unexpected error occurred while scanning for the content. " + ea.Error.Message, @"Sharepoint Content Scanner - Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                            return;
+                        }
                         logger.Info(string.Format("------------------------------ Scan Completed On : {0} ------------------------------", DateTime.Now.ToString()));
                         DisplayExcelFileDetails(viewModel.ExcelFileName);
                     };
@@ -317,7 +322,16 @@ namespace SharePoint.Security.ContentScanner.Client
                 }
 
                 List<string> siteUrls = new List<string>();
-                string[] values = System.IO.File.ReadAllLines(inputFile);
+                string[] values;
+                try
+                {
+                    values = System.IO.File.ReadAllLines(inputFile);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(@"Unable to read the file containing site collection URLs. " + ex.Message, @"Sharepoint Content Scanner - Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 foreach (var sanattize in values)
                 {
                     if (!string.IsNullOrEmpty(sanattize))
@@ -452,6 +466,10 @@ namespace SharePoint.Security.ContentScanner.Client
                     worker.RunWorkerCompleted += (o, ea) =>
                     {
                         ProgressIndicator.IsBusy = false;
+                        if (ea.Error != null)
+                        {
+                            MessageBox.Show(@"An application error occurred while fetching data. " + ea.Error.Message, @"Sharepoint Content Scanner - Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                        }
                     };
 
                     ProgressIndicator.IsBusy = true;
@@ -603,7 +621,6 @@ namespace SharePoint.Security.ContentScanner.Client
             catch (Exception ex)
             {
                 MessageBox.Show(string.Format("An error occured during the operation. Please try again.{0}Error: {1}", Environment.NewLine, ex.Message), @"Save File - Error", MessageBoxButton.OK, MessageBoxImage.Error);
-                throw;
             }
         }
         private void DgHyperlinkClick(object sender, RoutedEventArgs e)

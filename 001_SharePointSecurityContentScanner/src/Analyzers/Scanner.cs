@@ -181,7 +181,19 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
                                 FileObj = file,
                                 URL = fileUrl
                             };
-                            FetchAndSearchFile(currentFile,patterns,type,site.Trim());
+                            try
+                            {
+                                FetchAndSearchFile(currentFile,patterns,type,site.Trim());
+                            }
+                            catch (Exception ex)
+                            {
+                                var error = new ErrorInfo(string.Format("Failed to scan file {0}. Error: {1}", fileUrl, ex.Message));
+                                lock (ErrorListForSite)
+                                {
+                                    ErrorListForSite.Add(error);
+                                    Errors.Add(error);
+                                }
+                            }
                         }
                     });
             }
@@ -284,22 +296,35 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
             //Writing to the Filestream via reader.
             int bufferBytesCount;
 
-            if (stream != null)
+            try
             {
-                bufferBytesCount = stream.Read(bytesIn, 0, bytesIn.Length);
-                while (bufferBytesCount > 0)
+                if (stream != null)
                 {
-                    outputStream.Write(bytesIn, 0, bufferBytesCount);
                     bufferBytesCount = stream.Read(bytesIn, 0, bytesIn.Length);
-                }
+                    while (bufferBytesCount > 0)
+                    {
+                        outputStream.Write(bytesIn, 0, bufferBytesCount);
+                        bufferBytesCount = stream.Read(bytesIn, 0, bytesIn.Length);
+                    }
 
+                }
             }
-            outputStream.Close();
-            if (stream != null)
+            catch
             {
-                stream.Close();
+                // A partly written file is not scanned, so it is removed.
+                outputStream.Close();
+                System.IO.File.Delete(tempFileName);
+                throw;
             }
-            resp.Close();
+            finally
+            {
+                outputStream.Close();
+                if (stream != null)
+                {
+                    stream.Close();
+                }
+                resp.Close();
+            }
             log.Info(string.Format("Completed writing the File {0} to the disk at {1}", spFileToScan.URL, DateTime.Now.ToString()));
 
             string fileExtns = Path.GetExtension(currentDocumentName);
