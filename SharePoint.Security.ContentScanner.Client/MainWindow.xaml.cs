@@ -20,13 +20,13 @@ namespace SharePoint.Security.ContentScanner.Client
 {
     public partial class MainWindow : Window
     {
-        private System.Collections.Generic.List<string> urls = new System.Collections.Generic.List<string>();
-        private System.Collections.Generic.List<Pattern> regexs = new System.Collections.Generic.List<Pattern>();
-        private System.Collections.Generic.List<SelectedFileExtension> fileExtensions = new System.Collections.Generic.List<SelectedFileExtension>();
+        private List<string> urls = new List<string>();
+        private List<Pattern> regexs = new List<Pattern>();
+        private List<SelectedFileExtension> fileExtensions = new List<SelectedFileExtension>();
         private string _siteUrl = string.Empty;
         private string _type = string.Empty;
         private int _prerecoveryscannedsites = 0;
-        private int _prerecoveryseelctedsites = 0;
+        private int _prerecoveryselectedsites = 0;
         private List<ErrorInfo> _prerecoveryErrors = new List<ErrorInfo>();
        
         private MainViewModel viewModel;
@@ -60,7 +60,7 @@ namespace SharePoint.Security.ContentScanner.Client
         {
             var logger = Logger.Log;
             string excelFileName = null;
-            SharePoint.Security.DocHelpers.ExportFormats.ExcelHelper excelHelp = new ExcelHelper();
+            ExcelHelper excelHelp = new ExcelHelper();
 
             try
             {
@@ -93,7 +93,7 @@ namespace SharePoint.Security.ContentScanner.Client
                     excelHelp.CreateScanExcelFile(viewModel.ExcelFileName);
 
                     _prerecoveryscannedsites = 0;
-                    _prerecoveryseelctedsites = 0;
+                    _prerecoveryselectedsites = 0;
                     _prerecoveryErrors.Clear();
                     viewModel.PreviousSelectedSites = 0;
                     viewModel.PreviousScannedSites = 0;
@@ -143,7 +143,7 @@ namespace SharePoint.Security.ContentScanner.Client
                 if (!File.Exists(@"ScanFiles\SitesScannedSummary.txt"))
                 {
                     File.AppendAllText(@"ScanFiles\SitesScannedSummary.txt", _prerecoveryscannedsites.ToString() + @",No. of sites scanned" + Environment.NewLine);
-                    File.AppendAllText(@"ScanFiles\SitesScannedSummary.txt", (viewModel.IsRecovery ? _prerecoveryseelctedsites.ToString() : urls.Count.ToString()) + @",No. of sites selected for scan" + Environment.NewLine);
+                    File.AppendAllText(@"ScanFiles\SitesScannedSummary.txt", (viewModel.IsRecovery ? _prerecoveryselectedsites.ToString() : urls.Count.ToString()) + @",No. of sites selected for scan" + Environment.NewLine);
                 }
 
                 if (!File.Exists(@"ScanFiles\PatternSummary.txt"))
@@ -209,7 +209,7 @@ namespace SharePoint.Security.ContentScanner.Client
                     {
                         //Need to fetch the context in case of recovery and deployment mode as Online,
                         //since context fetching was earlier based on prompt authentication provided by user.
-                        Helper.GetClientContext(urls.First<string>(), _type);
+                        Helper.GetClientContext(urls.First(), _type);
                     }
                     BackgroundWorker worker = new BackgroundWorker();
                     worker.DoWork += (o, ea) =>
@@ -279,11 +279,11 @@ namespace SharePoint.Security.ContentScanner.Client
             }
             catch (Exception ex)
             {
-                var correlationId = string.Format(@CultureInfo.CreateSpecificCulture(@"en-US"), @"[UI Correlation Id : {0}]", Guid.NewGuid());
-                var uiMessage = string.Format(@CultureInfo.CreateSpecificCulture(@"en-US"), "\n\nError: An unexpected error occurred while fetching the data. {0}", correlationId);
+                var correlationId = string.Format(CultureInfo.CreateSpecificCulture(@"en-US"), @"[UI Correlation Id : {0}]", Guid.NewGuid());
+                var uiMessage = string.Format(CultureInfo.CreateSpecificCulture(@"en-US"), "\n\nError: An unexpected error occurred while fetching the data. {0}", correlationId);
                 logger.Error(uiMessage, ex);
 
-                var displayMessage = string.Format(@CultureInfo.CreateSpecificCulture(@"en-US"), "An unexpected error occurred while scanning for the content. Please refer error log for {0}", correlationId);
+                var displayMessage = string.Format(CultureInfo.CreateSpecificCulture(@"en-US"), "An unexpected error occurred while scanning for the content. Please refer error log for {0}", correlationId);
                 MessageBox.Show(displayMessage, @"Sharepoint Content Scanner - Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
@@ -332,10 +332,10 @@ namespace SharePoint.Security.ContentScanner.Client
                     MessageBox.Show(@"Unable to read the file containing site collection URLs. " + ex.Message, @"Sharepoint Content Scanner - Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-                foreach (var sanattize in values)
+                foreach (var line in values)
                 {
-                    if (!string.IsNullOrEmpty(sanattize))
-                        siteUrls.Add(sanattize);
+                    if (!string.IsNullOrEmpty(line))
+                        siteUrls.Add(line);
                 }
                 if (siteUrls.Count == 0)
                 {
@@ -400,7 +400,7 @@ namespace SharePoint.Security.ContentScanner.Client
                     ((TabItem)ScanResultsTab.Items[1]).Header = "Errors";
                 }
 
-                bool fetcSubSites = (bool)ChkProcessSubSites.IsChecked ? true : false;
+                bool fetchSubSites = (bool)ChkProcessSubSites.IsChecked;
 
                 if (siteUrls == null || siteUrls.Count == 0)
                 {
@@ -416,7 +416,7 @@ namespace SharePoint.Security.ContentScanner.Client
                     //Fetch data.
                     ProgressIndicator.IsBusy = true;
                     ProgressIndicator.BusyContent = @"Fetching sites for provided URIs. Please wait...";
-                    viewModel.GetSites(siteUrls, _type, fetcSubSites);
+                    viewModel.GetSites(siteUrls, _type, fetchSubSites);
                     ProgressIndicator.IsBusy = false;
 
                     DisplayTree();
@@ -441,7 +441,7 @@ namespace SharePoint.Security.ContentScanner.Client
                     BackgroundWorker worker = new BackgroundWorker();
                     worker.DoWork += (o, ea) =>
                     {
-                        viewModel.GetSites(siteUrls, _type, fetcSubSites);
+                        viewModel.GetSites(siteUrls, _type, fetchSubSites);
 
                         Dispatcher.Invoke(new Action(() =>
                         {
@@ -517,11 +517,11 @@ namespace SharePoint.Security.ContentScanner.Client
                 mainTree.ItemsSource = null;
                 if (ProgressIndicator.IsBusy)
                     ProgressIndicator.IsBusy = false;
-                var correlationId = string.Format(@CultureInfo.CreateSpecificCulture(@"en-US"), @"[UI Correlation Id : {0}]", Guid.NewGuid());
-                var uiMessage = string.Format(@CultureInfo.CreateSpecificCulture(@"en-US"), "\n\nError: An unexpected error occurred while fetching the data. {0}", correlationId);
+                var correlationId = string.Format(CultureInfo.CreateSpecificCulture(@"en-US"), @"[UI Correlation Id : {0}]", Guid.NewGuid());
+                var uiMessage = string.Format(CultureInfo.CreateSpecificCulture(@"en-US"), "\n\nError: An unexpected error occurred while fetching the data. {0}", correlationId);
                 logger.Error(uiMessage, ex);
 
-                var displayMessage = string.Format(@CultureInfo.CreateSpecificCulture(@"en-US"), "An unexpected error occurred while scanning for the content. Please refer error log for {0}", correlationId);
+                var displayMessage = string.Format(CultureInfo.CreateSpecificCulture(@"en-US"), "An unexpected error occurred while scanning for the content. Please refer error log for {0}", correlationId);
                 MessageBox.Show(displayMessage, @"Sharepoint Content Scanner - Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
@@ -673,7 +673,7 @@ namespace SharePoint.Security.ContentScanner.Client
             sb.AppendLine("Deployment Type :" + CboType.SelectedValue.ToString());
             sb.AppendLine("URL Source :" + ((bool)RdUrlFromTxt.IsChecked ? "Text" : "File"));
             sb.AppendLine("Site Collection URL/Text File Path :" + ((bool)RdUrlFromTxt.IsChecked ? TxtUrl.Text.Trim() : TxtUrlFromFile.Text.Trim()));
-            sb.AppendLine("Process Sub Sites :" + ((bool)ChkProcessSubSites.IsChecked ? true.ToString() : false.ToString()));
+            sb.AppendLine("Process Sub Sites :" + ((bool)ChkProcessSubSites.IsChecked).ToString());
             foreach (var item in ListRegEx.Items)
             {
                 RegExViewModel model = item as RegExViewModel;
@@ -743,12 +743,12 @@ namespace SharePoint.Security.ContentScanner.Client
                 StringBuilder ScanSettingText = new StringBuilder();
                 var RegExSettings = new BindingList<RegExViewModel>();
                 var FileExtSettings = new BindingList<FileExtensionViewModel>();
-                var _type = String.Empty;
+                var _deploymentType = String.Empty;
                 var _urlsource = String.Empty;
                 var _urlpath = String.Empty;
                 bool _processSubSites = false;
                 bool _showRegEx = false;
-                bool _showFIls = false;
+                bool _showFileExtensions = false;
 
                 if (File.Exists(@"ScanFiles\SitesScannedSummary.txt"))
                 {
@@ -759,8 +759,8 @@ namespace SharePoint.Security.ContentScanner.Client
 
                         if (pair[1] == "No. of sites selected for scan")
                         {
-                            int.TryParse(pair[0], out _prerecoveryseelctedsites);
-                            viewModel.PreviousSelectedSites = _prerecoveryseelctedsites;
+                            int.TryParse(pair[0], out _prerecoveryselectedsites);
+                            viewModel.PreviousSelectedSites = _prerecoveryselectedsites;
                         }
                         else if (pair[1] == "No. of sites scanned")
                         {
@@ -781,8 +781,8 @@ namespace SharePoint.Security.ContentScanner.Client
                         pos = settings.IndexOf(":");
                         if (settings.StartsWith("Deployment Type :"))
                         {
-                            _type = settings.Substring(pos + 1, settings.Length - pos - 1);
-                            ScanSettingText.AppendLine("Deployment Type : " + _type);
+                            _deploymentType = settings.Substring(pos + 1, settings.Length - pos - 1);
+                            ScanSettingText.AppendLine("Deployment Type : " + _deploymentType);
                         }
                         else if (settings.StartsWith("URL Source :"))
                         {
@@ -819,10 +819,10 @@ namespace SharePoint.Security.ContentScanner.Client
                         }
                         else if (settings.StartsWith("FileEx :"))
                         {
-                            if (!_showFIls)
+                            if (!_showFileExtensions)
                             {
                                 ScanSettingText.AppendLine("Selected File Extensions : ");
-                                _showFIls = true;
+                                _showFileExtensions = true;
                             }
 
                             var _headers = settings.Substring(pos + 1, settings.Length - pos - 1);
@@ -842,7 +842,7 @@ namespace SharePoint.Security.ContentScanner.Client
                         }
                         else if (settings.StartsWith("Total Sites Count :"))
                         {
-                            ScanSettingText.AppendLine("Scan Initiated Sites Count : " + _prerecoveryseelctedsites.ToString());
+                            ScanSettingText.AppendLine("Scan Initiated Sites Count : " + _prerecoveryselectedsites.ToString());
                         }
                         else if (settings.StartsWith("Successfully Scanned Sites Count :"))
                         {
@@ -903,7 +903,7 @@ namespace SharePoint.Security.ContentScanner.Client
                         }
                     }
 
-                    CboType.SelectedValue = _type;
+                    CboType.SelectedValue = _deploymentType;
 
                     //Get Previous Scan Pattern List and Count
                     if (File.Exists(@"ScanFiles\PatternSummary.txt"))
@@ -919,8 +919,8 @@ namespace SharePoint.Security.ContentScanner.Client
 
                     if (File.Exists(@"ScanFiles\ErrorSummary.txt"))
                     {
-                        var patternsummaryfile = File.ReadAllLines(@"ScanFiles\ErrorSummary.txt");
-                        foreach (var error in patternsummaryfile)
+                        var errorsummaryfile = File.ReadAllLines(@"ScanFiles\ErrorSummary.txt");
+                        foreach (var error in errorsummaryfile)
                         {
                             _prerecoveryErrors.Add(new ErrorInfo(error));
                         }
@@ -957,7 +957,7 @@ namespace SharePoint.Security.ContentScanner.Client
                     if (File.Exists(@"ScanFiles\ErrorSummary.txt"))
                         File.Delete(@"ScanFiles\ErrorSummary.txt");
                     _prerecoveryscannedsites = 0;
-                    _prerecoveryseelctedsites = 0;
+                    _prerecoveryselectedsites = 0;
                     viewModel.PreviousSelectedSites = 0;
                     viewModel.PreviousScannedSites = 0;
                     _prerecoveryErrors.Clear();
@@ -994,8 +994,8 @@ namespace SharePoint.Security.ContentScanner.Client
 
         private void CheckBox_Unchecked(object sender, RoutedEventArgs e)
         {
-            var ebtn = sender as System.Windows.Controls.CheckBox;
-            string sitename = ebtn.Content.ToString();
+            var checkBox = sender as System.Windows.Controls.CheckBox;
+            string sitename = checkBox.Content.ToString();
             SetDuplicateSiteState(sitename.ToLower(), Helper.scanSitesView.Subsites, false);
         }
 
@@ -1011,8 +1011,8 @@ namespace SharePoint.Security.ContentScanner.Client
 
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            var ebtn = sender as System.Windows.Controls.CheckBox;
-            string sitename = ebtn.Content.ToString();
+            var checkBox = sender as System.Windows.Controls.CheckBox;
+            string sitename = checkBox.Content.ToString();
             SetDuplicateSiteState(sitename.ToLower(), Helper.scanSitesView.Subsites, true);
         }
 
