@@ -20,7 +20,7 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
             Results = new List<ScanResult>();
         }
 
-        #region IDocumentProcessor Members
+        #region IDocumentScanner Members
 
         public abstract List<ScanResult> Scan(string tempDocPath, List<Pattern> patterns, string fileFullPath);
 

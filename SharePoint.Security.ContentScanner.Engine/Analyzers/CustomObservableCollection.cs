@@ -16,15 +16,15 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
             var notifyCollectionChangedEventHandler = CollectionChanged;
             if (notifyCollectionChangedEventHandler != null)
             {
-                var dispObjs = notifyCollectionChangedEventHandler.GetInvocationList()
+                var dispatcher = notifyCollectionChangedEventHandler.GetInvocationList()
                     .Cast<NotifyCollectionChangedEventHandler>()
                     .Select(notifyChangeHandler =>
                         new { handler = notifyChangeHandler, dispatchObj = notifyChangeHandler.Target as DispatcherObject })
                     .Where(a => a.dispatchObj != null).Select(a => a.dispatchObj.Dispatcher).FirstOrDefault();
 
-                if (dispObjs != null && !dispObjs.CheckAccess())
+                if (dispatcher != null && !dispatcher.CheckAccess())
                 {
-                    dispObjs.Invoke(DispatcherPriority.DataBind,
+                    dispatcher.Invoke(DispatcherPriority.DataBind,
                         (Action)(() => OnCollectionChanged(e)));
                 }
                 else

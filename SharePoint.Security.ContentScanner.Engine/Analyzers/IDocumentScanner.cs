@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using SharePoint.Security.DocHelpers.ExportFormats;
 
 namespace SharePoint.Security.ContentScanner.Engine.Analyzers
 {
@@ -8,6 +9,6 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
     /// </summary>
     public interface IDocumentScanner
     {
-        List<SharePoint.Security.DocHelpers.ExportFormats.ScanResult> Scan(String tempDocPath, List<Pattern> patterns, string fileFullPath);
+        List<ScanResult> Scan(String tempDocPath, List<Pattern> patterns, string fileFullPath);
     }
 }

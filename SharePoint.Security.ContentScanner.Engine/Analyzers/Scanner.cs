@@ -51,8 +51,7 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
                 //should hold only documents to scan
                 var filesToScan = new ConcurrentBag<SPFileToScan>();
 
-                libs = libs.ToList();
-                libsCount = libs.Count();
+                libsCount = libs.Count;
 
                 if (libsCount != 0)
                 {
@@ -327,11 +326,11 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
             }
             log.Info(string.Format("Completed writing the File {0} to the disk at {1}", spFileToScan.URL, DateTime.Now.ToString()));
 
-            string fileExtns = Path.GetExtension(currentDocumentName);
+            string fileExtension = Path.GetExtension(currentDocumentName);
             try
             {
                 log.Info(string.Format("Started scanning the File {0} at {1}", spFileToScan.URL, DateTime.Now.ToString()));
-                IDocumentScanner concreteScanner = DocumentScannerFactory.Create(fileExtns);
+                IDocumentScanner concreteScanner = DocumentScannerFactory.Create(fileExtension);
                  
                 List<ScanResult> scanResult = concreteScanner.Scan(tempFileName, patterns, spFileToScan.URL);
                 log.Info(string.Format("Completed scanning the File {0} at {1}", spFileToScan.URL, DateTime.Now.ToString()));

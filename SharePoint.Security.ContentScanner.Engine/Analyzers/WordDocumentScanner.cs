@@ -1,8 +1,8 @@
 using System;
 using System.IO;
 using System.Collections.Generic;
-using WordProcessingDocument = DocumentFormat.OpenXml.Packaging.WordprocessingDocument;
-using OpenXmlPart = DocumentFormat.OpenXml.Packaging.OpenXmlPart;
+using DocumentFormat.OpenXml.Packaging;
+using SharePoint.Security.DocHelpers.ExportFormats;
 
 namespace SharePoint.Security.ContentScanner.Engine.Analyzers
 {
@@ -25,10 +25,10 @@ namespace SharePoint.Security.ContentScanner.Engine.Analyzers
         /// <param name="tempDocPath"></param>
         /// <param name="patterns"></param>
         /// <param name="fileFullPath"></param>
-        public override List<SharePoint.Security.DocHelpers.ExportFormats.ScanResult> Scan(String tempDocPath, List<Pattern> patterns, string fileFullPath)
+        public override List<ScanResult> Scan(String tempDocPath, List<Pattern> patterns, string fileFullPath)
         {
             // tempDocPath is path to a wordDoc
-            using (WordProcessingDocument wdoc = WordProcessingDocument.Open(tempDocPath, true))
+            using (WordprocessingDocument wdoc = WordprocessingDocument.Open(tempDocPath, true))
             {
                 CheckProperties(wdoc, patterns, fileFullPath, "MetaData", DocQualifier);
                 // check the document content

@@ -130,7 +130,7 @@ namespace SharePoint.Security.ContentScanner.Engine.Helpers
         public static List<string> GetSites(List<string> urls, List<ErrorInfo> errors, string type, bool useExistingAuthCookie = true, bool fetchSubSites = true)
         {
             ILog log = Logger.Log;
-            SiteViewModel subsites;
+            SiteViewModel siteNode;
             try
             {
 
@@ -141,10 +141,10 @@ namespace SharePoint.Security.ContentScanner.Engine.Helpers
 
                 foreach (var url in urls)
                 {
-                    subsites = new SiteViewModel();
-                    subsites.SitePath = url;
-                    scanSitesView.Subsites.Add(subsites);
-                    Helper.GetSites(url, errors, type, subsites, useExistingAuthCookie, fetchSubSites);
+                    siteNode = new SiteViewModel();
+                    siteNode.SitePath = url;
+                    scanSitesView.Subsites.Add(siteNode);
+                    Helper.GetSites(url, errors, type, siteNode, useExistingAuthCookie, fetchSubSites);
                     if (errors.Count > 0)
                     {
                         scanSitesView.Subsites.Clear();                        
