@@ -56,17 +56,13 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
             foreach (RuleData r in data)
             {
                 Row newRow = new Row {RowIndex = (uint) rowIndex};
-                Cell column_1_Cell = CreateExcelCell(rowIndex, "A", r.Category, excelCellStyle);
-                newRow.AppendChild(column_1_Cell);
-                Cell column_2_Cell = CreateExcelCell(rowIndex, "B", r.Description, excelCellStyle);
-                newRow.AppendChild(column_2_Cell);
-                Cell column_3_Cell = CreateExcelCell(rowIndex, "C", r.Status, excelCellStyle);
-                newRow.AppendChild(column_3_Cell);
+                newRow.AppendChild(CreateExcelCell(rowIndex, "A", r.Category, excelCellStyle));
+                newRow.AppendChild(CreateExcelCell(rowIndex, "B", r.Description, excelCellStyle));
+                newRow.AppendChild(CreateExcelCell(rowIndex, "C", r.Status, excelCellStyle));
 
                 if (r.IsAppSetting == false)
                 {
-                    Cell column_4_Cell = CreateExcelCell(rowIndex, "D", r.MoreInfo, excelCellStyle);
-                    newRow.AppendChild(column_4_Cell);
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "D", r.MoreInfo, excelCellStyle));
                 }
                 sheetData.AppendChild(newRow);
                 rowIndex++;
@@ -99,9 +95,9 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
             cell.DataType = CellValues.InlineString;
             cell.CellReference = cellReference;
 
-            DocumentFormat.OpenXml.Spreadsheet.InlineString inlineString = new InlineString();
-            DocumentFormat.OpenXml.Spreadsheet.Text t = new Text {Text = cellText};
-            t.Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve;
+            InlineString inlineString = new InlineString();
+            Text t = new Text {Text = cellText};
+            t.Space = SpaceProcessingModeValues.Preserve;
 
             inlineString.AppendChild(t);
             cell.AppendChild(inlineString);
@@ -118,10 +114,8 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
                 string value = keyValuePair.Value;
                 string celA = string.Format("{0}{1}", "A", rowIndex + 1);
                 string celB = string.Format("{0}{1}", "B", rowIndex + 1);
-                var c1 = new ExcelCellData(rowIndex, 0, celA, excelCellStyle, key);
-                var c2 = new ExcelCellData(rowIndex, 1, celB, excelCellStyle, value);
-                excelCellDatas.Add(c1);
-                excelCellDatas.Add(c2);
+                excelCellDatas.Add(new ExcelCellData(rowIndex, 0, celA, excelCellStyle, key));
+                excelCellDatas.Add(new ExcelCellData(rowIndex, 1, celB, excelCellStyle, value));
                 rowIndex++;
             }
 

@@ -35,10 +35,8 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
                 {
                     Row newRow = new Row();
                     newRow.RowIndex = rowIndex;
-                    Cell Column_1_Cell = CreateExcelCell(rowIndex, "A", s.Key, excelCellStyle);
-                    newRow.AppendChild(Column_1_Cell);
-                    Cell Column_2_Cell = CreateExcelCell(rowIndex, "B", s.Value, excelCellStyle);
-                    newRow.AppendChild(Column_2_Cell);
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "A", s.Key, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "B", s.Value, excelCellStyle));
                     sheetData.AppendChild(newRow);
 
                     rowIndex++;
@@ -64,10 +62,8 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
                 {
                     Row newRow = new Row();
                     newRow.RowIndex = rowIndex;
-                    Cell Column_1_Cell = CreateExcelCell(rowIndex, "A", s.Key, excelCellStyle);
-                    newRow.AppendChild(Column_1_Cell);
-                    Cell Column_2_Cell = CreateExcelCell(rowIndex, "B", s.Value, excelCellStyle);
-                    newRow.AppendChild(Column_2_Cell);
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "A", s.Key, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "B", s.Value, excelCellStyle));
                     sheetData.AppendChild(newRow);
 
                     rowIndex++;
@@ -96,8 +92,7 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
                 {
                     Row newRow = new Row();
                     newRow.RowIndex = rowIndex;
-                    Cell column_1_Cell = CreateExcelCell(rowIndex, "A", error.Message, excelCellStyle);
-                    newRow.AppendChild(column_1_Cell);
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "A", error.Message, excelCellStyle));
                     sheetData.AppendChild(newRow);
 
                     rowIndex++;
@@ -123,18 +118,12 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
                 {
                     Row newRow = new Row();
                     newRow.RowIndex = rowIndex;
-                    Cell column_1_Cell = CreateExcelCell(rowIndex, "A", res.FileFullName, excelCellStyle);
-                    newRow.AppendChild(column_1_Cell);
-                    Cell column_2_Cell = CreateExcelCell(rowIndex, "B", res.MatchingContent, excelCellStyle);
-                    newRow.AppendChild(column_2_Cell);
-                    Cell column_3_Cell = CreateExcelCell(rowIndex, "C", res.Pattern, excelCellStyle);
-                    newRow.AppendChild(column_3_Cell);
-                    Cell column_4_Cell = CreateExcelCell(rowIndex, "D", res.FileType, excelCellStyle);
-                    newRow.AppendChild(column_4_Cell);
-                    Cell column_5_Cell = CreateExcelCell(rowIndex, "E", res.Permissions, excelCellStyle);
-                    newRow.AppendChild(column_5_Cell);
-                    Cell column_6_Cell = CreateExcelCell(rowIndex, "F", res.MoreInfo, excelCellStyle);
-                    newRow.AppendChild(column_6_Cell);
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "A", res.FileFullName, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "B", res.MatchingContent, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "C", res.Pattern, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "D", res.FileType, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "E", res.Permissions, excelCellStyle));
+                    newRow.AppendChild(CreateExcelCell(rowIndex, "F", res.MoreInfo, excelCellStyle));
                     sheetData.AppendChild(newRow);
 
                     rowIndex++;
@@ -151,9 +140,9 @@ namespace SharePoint.Security.DocHelpers.ExportFormats
                 StyleIndex = style,
                 CellReference = columnConstant + rowIndex.ToString(CultureInfo.InvariantCulture)
             };
-            DocumentFormat.OpenXml.Spreadsheet.InlineString inlineString = new InlineString();
-            DocumentFormat.OpenXml.Spreadsheet.Text t = new Text {Text = cellText};
-            t.Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve;
+            InlineString inlineString = new InlineString();
+            Text t = new Text {Text = cellText};
+            t.Space = SpaceProcessingModeValues.Preserve;
             inlineString.AppendChild(t);
             cell.AppendChild(inlineString);
             return cell;
